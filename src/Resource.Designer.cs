@@ -1,0 +1,5 @@
+namespace TelegramDownloader.Android;
+
+public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+{
+}
