@@ -121,6 +121,9 @@ public class DownloadService : global::Android.App.Service
 
     public void Complete(int ok, int fail)
     {
+        // The foreground notification is removed first: removing it after posting the "Done" message
+        // under the same id would hide that message.
+        StopForeground(true);
         try
         {
             var nm = (NotificationManager)GetSystemService(Context.NotificationService)!;
@@ -128,9 +131,6 @@ public class DownloadService : global::Android.App.Service
             nm.Notify(NotificationId, MakeNotification(title, -1));
         }
         catch { }
-        // Removing the foreground notification here does not hide the "Done" message, which is
-        // posted under the same id just before.
-        StopForeground(true);
         StopSelf();
     }
 

@@ -296,7 +296,7 @@ public class PlatformService : IPlatform
                 string[] proj = [global::Android.Provider.MediaStore.IMediaColumns.DisplayName];
                 using var c = context.ContentResolver!.Query(
                     global::Android.Provider.MediaStore.Downloads.ExternalContentUri!,
-                    proj, $"{global::Android.Provider.MediaStore.IMediaColumns.DisplayName}=? AND {global::Android.Provider.MediaStore.IMediaColumns.RelativePath}=?",
+                    proj, $"{(global::Android.Provider.MediaStore.IMediaColumns.DisplayName)}=? AND {(global::Android.Provider.MediaStore.IMediaColumns.RelativePath)}=?",
                     [safeName, dir], null);
                 return Task.FromResult(c is not null && c.Count > 0);
             }
