@@ -23,7 +23,7 @@ public class TelegramService(IPlatform platform, AppSettings settings)
         if (settings.ApiId == 0 || settings.ApiHash == "" || settings.PhoneNumber == "")
             throw new InvalidOperationException("Enter the Telegram API id, API hash and phone number in Settings.");
         if (!File.Exists(SessionPath) && File.Exists(SessionPath + ".bak")) File.Copy(SessionPath + ".bak", SessionPath);
-        _client ??= new Client(settings.ApiId, settings.ApiHash, SessionPath);
+        _client = new Client(settings.ApiId, settings.ApiHash, SessionPath);
         try
         {
             for (var info = settings.PhoneNumber; _client.User == null;)
@@ -33,9 +33,16 @@ public class TelegramService(IPlatform platform, AppSettings settings)
                 info = await platform.PromptAsync($"Enter your Telegram {needed.Replace('_', ' ')}")
                     ?? throw new InvalidOperationException("Sign-in cancelled.");
             }
+            return _client;
         }
-        catch (RpcException e) when (e.Message.StartsWith("PHONE_CODE")) { throw new InvalidOperationException("Telegram refused the code."); }
-        return _client;
+        catch (Exception e)
+        {
+            // A failed sign-in starts again from the phone number.
+            _client.Dispose();
+            _client = null;
+            if (e is RpcException r && r.Message.StartsWith("PHONE_CODE")) throw new InvalidOperationException("Telegram refused the code.");
+            throw;
+        }
     }
 
     /// <summary>The video messages of a channel, through all pages of its history.</summary>

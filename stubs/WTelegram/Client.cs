@@ -8,7 +8,7 @@ using TL;
 
 namespace WTelegram
 {
-    public class Client
+    public class Client : IDisposable
     {
         public delegate void ProgressCallback(long transmitted, long totalSize);
         static readonly Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider MimeTypes = new();
@@ -22,6 +22,7 @@ namespace WTelegram
         public Client(int apiID, string apiHash, string sessionPathname) => _session = sessionPathname;
 
         public User? User { get; private set; }
+        public void Dispose() { }
 
         /// <summary>One step of the sign-in: returns what Telegram needs next, or null once signed in.
         /// The session file keeps the signed-in phone, so a later start needs no code.</summary>
