@@ -23,11 +23,8 @@ namespace Android.App
     using Android.Content;
     using Android.OS;
 
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class ApplicationAttribute : Attribute { public string? Label, Icon, RoundIcon; public bool SupportsRtl; }
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute { public string? Theme; public bool MainLauncher; public Content.PM.ConfigChanges ConfigurationChanges; }
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute { public bool Enabled, Exported; public Content.PM.ForegroundService ForegroundServiceType; }
 
     public enum Result { Canceled = 0, Ok = -1 }
@@ -39,7 +36,6 @@ namespace Android.App
 
     public class Application : Context
     {
-        /// <summary>The application context: the Application object that the system created last.</summary>
         public static Context Context { get; private set; } = null!;
         public Application(nint handle, Runtime.JniHandleOwnership transfer) => Context = this;
         public virtual void OnCreate() { }
@@ -52,15 +48,13 @@ namespace Android.App
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent? data) { }
-        /// <summary>The activity last created or resumed, which MAUI's layer tracks as the current one.</summary>
+        /// <summary>The activity last created or resumed, MAUI's current activity.</summary>
         internal static Activity? Current;
-        /// <summary>What the system does when it starts and when it resumes the activity.</summary>
         public void PerformCreate(Bundle? savedInstanceState) { Current = this; OnCreate(savedInstanceState); }
         public void PerformResume() { Current = this; OnResume(); }
         public void FinishAndRemoveTask() => IsFinishing = true;
 
-        /// <summary>The folder picker of ACTION_OPEN_DOCUMENT_TREE: reads a folder (under the device
-        /// folder unless absolute) from standard input; a blank line or the end of input cancels.</summary>
+        /// <summary>The folder picker: reads a folder (under the device folder unless absolute); blank cancels.</summary>
         public void StartActivityForResult(Intent intent, int requestCode)
         {
             Console.Write("Pick a folder (blank cancels): ");
@@ -84,13 +78,12 @@ namespace Android.App
             new NotificationManager().Notify(id, notification);
             _foregroundId = id;
         }
-        /// <summary>As on Android: with true the service's foreground notification is removed.</summary>
         public void StopForeground(bool removeNotification)
         {
             if (removeNotification && _foregroundId != 0) new NotificationManager().Cancel(_foregroundId);
             _foregroundId = 0;
         }
-        /// <summary>A service stopped while in the foreground loses its notification.</summary>
+        /// <summary>As on Android, a service stopped in the foreground loses its notification.</summary>
         public void StopSelf()
         {
             if (!Running.Remove(GetType())) return;
@@ -148,7 +141,7 @@ namespace Android.App
             public Builder SetMessage(string? message) { _message = message; return this; }
             public Builder SetCancelable(bool cancelable) => this;
             public Builder SetPositiveButton(string? text, EventHandler<DialogClickEventArgs> handler) { _button = text; _onClick = handler; return this; }
-            /// <summary>Prints the dialog; Enter presses its button, the end of input leaves it open.</summary>
+            /// <summary>Enter presses the button; the end of input leaves the dialog open.</summary>
             public void Show()
             {
                 Console.WriteLine($"{_title}\n{_message}\n[{_button}] (Enter)");
@@ -179,10 +172,9 @@ namespace Android.Content
             _ => null,
         };
 
-        /// <summary>Only the package installer is started here; it prints what it opens.</summary>
+        /// <summary>Only the package installer is started here.</summary>
         public void StartActivity(Intent intent) => Console.WriteLine($"Package installer opens {intent.Data} ({intent.Type})");
         public void StartForegroundService(Intent service) => StartService(service);
-        /// <summary>Creates the service once (OnCreate), then hands it each start (OnStartCommand).</summary>
         public void StartService(Intent service)
         {
             var type = service.Component!;
@@ -218,12 +210,11 @@ namespace Android.Content
         public void Put(string key, string? value) => this[key] = value;
     }
 
-    /// <summary>MediaStore's downloads are files under the device folder; URIs map to files.</summary>
     public class ContentResolver
     {
         public void TakePersistableUriPermission(Net.Uri uri, ActivityFlags modeFlags) { }
 
-        /// <summary>Answers the "_display_name=? AND relative_path=?" query over the downloads.</summary>
+        /// <summary>Answers "_display_name=? AND relative_path=?" over the downloads.</summary>
         public Database.ICursor? Query(Net.Uri uri, string[]? projection, string? selection, string[]? selectionArgs, string? sortOrder)
             => new Cursor(File.Exists(Path.Combine(DeviceFolder.Root, selectionArgs![1], selectionArgs[0])) ? 1 : 0);
 
@@ -253,7 +244,7 @@ namespace Android.Content.PM
 
     public class PackageManager
     {
-        /// <summary>This package carries no release signature; its version is the app's assembly version.</summary>
+        /// <summary>No release signature; the version is the app assembly's.</summary>
         public PackageInfo? GetPackageInfo(string packageName, PackageInfoFlags flags)
             => new() { VersionName = App.Application.Context.GetType().Assembly.GetName().Version?.ToString(3) };
         public Intent? GetLaunchIntentForPackage(string packageName) => new("android.intent.action.MAIN");
@@ -270,7 +261,6 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
-    /// <summary>This build packs no Android resources.</summary>
     public class Resources { public int GetIdentifier(string name, string? defType, string? defPackage) => 0; }
 }
 
@@ -289,7 +279,6 @@ namespace Android.Graphics
 
 namespace Android.Graphics.Drawables
 {
-    /// <summary>Nothing is drawn here.</summary>
     public class Drawable { }
     public class GradientDrawable : Drawable
     {
@@ -318,7 +307,6 @@ namespace Android.OS
     public static class Build
     {
         public static string? Fingerprint => $"stand-in/device/device:{(int)VERSION.SdkInt}/stand-in:user/release-keys";
-        /// <summary>The Android version is ANDROID_SDK_INT, default 34.</summary>
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => (BuildVersionCodes)int.Parse(System.Environment.GetEnvironmentVariable("ANDROID_SDK_INT") ?? "34");
@@ -333,7 +321,6 @@ namespace Android.OS
         public static void KillProcess(int pid) => System.Diagnostics.Process.GetProcessById(pid).Kill();
     }
 
-    /// <summary>This machine does not sleep, so a wake lock holds nothing.</summary>
     public class PowerManager
     {
         public WakeLock? NewWakeLock(WakeLockFlags levelAndFlags, string? tag) => new();
@@ -352,7 +339,6 @@ namespace Android.Provider
     {
         public static class Secure
         {
-            /// <summary>The Android ID is made once for the device and kept in the device folder.</summary>
             public static string? GetString(Content.ContentResolver? resolver, string? name)
             {
                 var file = Path.Combine(DeviceFolder.Root, "android_id");
@@ -377,7 +363,7 @@ namespace Android.Runtime
         public Exception Exception => exception;
         public bool Handled { get; set; }
     }
-    /// <summary>There is no Java side here, so no Java exception is ever raised.</summary>
+    /// <summary>No Java side here, so nothing is raised.</summary>
     public static class AndroidEnvironment
     {
         public static event EventHandler<RaiseThrowableEventArgs>? UnhandledExceptionRaiser { add { } remove { } }
@@ -386,7 +372,6 @@ namespace Android.Runtime
 
 namespace Android.Webkit
 {
-    /// <summary>Hands on to ASP.NET Core's media-type map.</summary>
     public class MimeTypeMap
     {
         static readonly Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider Types = new();
@@ -421,7 +406,6 @@ namespace Java.IO
     public class FileInputStream(string name) : IDisposable
     {
         readonly FileStream _stream = System.IO.File.OpenRead(name);
-        /// <summary>As in Java: -1 at the end of the file.</summary>
         public int Read(byte[] b) { var n = _stream.Read(b); return n == 0 ? -1 : n; }
         public void Dispose() => _stream.Dispose();
     }
@@ -445,7 +429,6 @@ namespace AndroidX.Core.Content
 
 namespace AndroidX.DocumentFile.Provider
 {
-    /// <summary>A picked document tree is a folder on this machine.</summary>
     public class DocumentFile(string path)
     {
         public static DocumentFile? FromTreeUri(Android.Content.Context context, Android.Net.Uri treeUri) => new(Android.DeviceFolder.PathOf(treeUri));
