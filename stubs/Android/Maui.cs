@@ -3,11 +3,7 @@
 using Android.App;
 using Android.OS;
 using Android.Runtime;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
-using Microsoft.Maui.Dispatching;
-using Microsoft.Maui.Hosting;
 
 namespace Microsoft.Maui
 {
