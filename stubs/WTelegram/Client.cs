@@ -60,19 +60,19 @@ namespace WTelegram
         public Task<Messages_MessagesBase> Messages_GetHistory(InputPeer peer, int offset_id = default, int limit = default)
         {
             var folder = _channels[((InputPeerChannel)peer).channel_id];
-            var messages = Directory.GetFiles(folder).Order(StringComparer.Ordinal).Select((file, i) => new Message
+            var files = Directory.GetFiles(folder).Order(StringComparer.Ordinal).ToArray();
+            var ids = Enumerable.Range(1, files.Length).Where(id => offset_id == 0 || id < offset_id).Reverse().Take(Math.Clamp(limit, 1, 100));
+            return Task.FromResult(new Messages_MessagesBase(ids.Select(id => new Message
             {
-                id = i + 1,
+                id = id,
                 media = new MessageMediaDocument { document = new Document
                 {
-                    id = BitConverter.ToInt64(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetRelativePath(Server, file)))),
-                    size = new FileInfo(file).Length,
-                    mime_type = MimeTypes.TryGetContentType(file, out var type) ? type : "application/octet-stream",
-                    Path = file,
+                    id = BitConverter.ToInt64(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetRelativePath(Server, files[id - 1])))),
+                    size = new FileInfo(files[id - 1]).Length,
+                    mime_type = MimeTypes.TryGetContentType(files[id - 1], out var type) ? type : "application/octet-stream",
+                    Path = files[id - 1],
                 } },
-            });
-            return Task.FromResult(new Messages_MessagesBase(messages.Where(m => offset_id == 0 || m.id < offset_id)
-                .Reverse().Take(Math.Clamp(limit, 1, 100)).ToArray<MessageBase>()));
+            }).ToArray<MessageBase>()));
         }
 
         public async Task<string> DownloadFileAsync(Document document, Stream outputStream, object? thumbSize = null, ProgressCallback? progress = null)
