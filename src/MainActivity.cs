@@ -21,11 +21,12 @@ public class MainActivity : MauiAppCompatActivity
 {
     protected override void OnCreate(Bundle? savedInstanceState)
     {
-        // Integrity gate: if the app was modified, don't even show it.
+        // Integrity gate: if the app was modified, don't let it be used.
         if (MainApplication.Blocked)
         {
-            // base.OnCreate is skipped here so the MAUI window is never built; only this dialog is
-            // shown.
+            // Android requires the call through to base.OnCreate; the window it builds stays behind
+            // this dialog, which cannot be cancelled.
+            base.OnCreate(savedInstanceState);
             var d = new AlertDialog.Builder(this);
             d.SetTitle("Security check failed");
             d.SetMessage("This copy of Telegram Downloader has been modified. Please install the official version.");

@@ -19,5 +19,11 @@ public class StartTests
         Assert.NotEqual(0, start.ExitCode); // killed by "Exit", not ended by the end of input
         Assert.Contains("Signature check failed", File.ReadAllText(Path.Combine(root, "files", "crash.log")));
         Assert.Empty(Directory.GetFiles(updates));
+
+        using var open = Device.Run("Launcher", root: root);
+        open.StandardInput.Close();
+        Assert.Contains("Security check failed", open.StandardOutput.ReadToEnd());
+        open.WaitForExit();
+        Assert.Equal(0, open.ExitCode); // the dialog left open: MainActivity is created without a crash
     }
 }

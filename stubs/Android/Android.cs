@@ -44,13 +44,20 @@ namespace Android.App
     public class Activity : Context
     {
         public bool IsFinishing { get; private set; }
-        protected virtual void OnCreate(Bundle? savedInstanceState) { }
+        bool _createCalled;
+        protected virtual void OnCreate(Bundle? savedInstanceState) => _createCalled = true;
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent? data) { }
         /// <summary>The activity last created or resumed, MAUI's current activity.</summary>
         internal static Activity? Current;
-        public void PerformCreate(Bundle? savedInstanceState) { Current = this; OnCreate(savedInstanceState); }
+        /// <summary>As on Android, an activity whose OnCreate does not call through to the base crashes.</summary>
+        public void PerformCreate(Bundle? savedInstanceState)
+        {
+            Current = this;
+            OnCreate(savedInstanceState);
+            if (!_createCalled) throw new InvalidOperationException($"Activity {GetType()} did not call through to base.OnCreate()");
+        }
         public void PerformResume() { Current = this; OnResume(); }
         public void FinishAndRemoveTask() => IsFinishing = true;
 
