@@ -121,14 +121,14 @@ public class DownloadService : global::Android.App.Service
 
     public void Complete(int ok, int fail)
     {
-        // The foreground notification is removed first: removing it after posting the "Done" message
-        // under the same id would hide that message.
+        // The foreground notification is removed first, and the "Done" message gets an id of its own,
+        // so that removal, which Android may carry out later, cannot hide it.
         StopForeground(true);
         try
         {
             var nm = (NotificationManager)GetSystemService(Context.NotificationService)!;
             var title = fail > 0 ? $"Done: {ok} ok, {fail} failed" : $"Done: {ok} file(s) downloaded";
-            nm.Notify(NotificationId, MakeNotification(title, -1));
+            nm.Notify(NotificationId + 1, MakeNotification(title, -1));
         }
         catch { }
         StopSelf();
