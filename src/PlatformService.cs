@@ -290,9 +290,9 @@ public class PlatformService : IPlatform
             }
             if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.Q)
             {
-                // MediaStore stores RelativePath with a trailing slash, e.g. "Download/Chan/", so
-                // the query value is built to match that form exactly.
-                var dir = global::Android.OS.Environment.DirectoryDownloads + (string.IsNullOrWhiteSpace(subfolder) ? "" : "/" + Sanitize(subfolder) + "/");
+                // MediaStore stores RelativePath with a trailing slash, e.g. "Download/" or
+                // "Download/Chan/", so the query value is built to match that form exactly.
+                var dir = global::Android.OS.Environment.DirectoryDownloads + "/" + (string.IsNullOrWhiteSpace(subfolder) ? "" : Sanitize(subfolder) + "/");
                 string[] proj = [global::Android.Provider.MediaStore.IMediaColumns.DisplayName];
                 using var c = context.ContentResolver!.Query(
                     global::Android.Provider.MediaStore.Downloads.ExternalContentUri!,

@@ -77,6 +77,8 @@ public class DownloadTests
         await page.DownloadAsync();
         Assert.All(videos, v => Assert.Equal("Already downloaded", v.Status));
         Assert.Equal([7], File.ReadAllBytes(existing));
+        File.WriteAllBytes(Path.Combine(Device.Root, "Download", "top.mp4"), [7]);
+        Assert.True(await Device.Service<IPlatform>().DownloadExistsAsync("top.mp4", ""));
     }
 
     [Fact]

@@ -221,9 +221,10 @@ namespace Android.Content
     {
         public void TakePersistableUriPermission(Net.Uri uri, ActivityFlags modeFlags) { }
 
-        /// <summary>Answers "_display_name=? AND relative_path=?" over the downloads.</summary>
+        /// <summary>Answers "_display_name=? AND relative_path=?" over the downloads; as MediaStore stores
+        /// relative paths with a trailing slash, only that form matches.</summary>
         public Database.ICursor? Query(Net.Uri uri, string[]? projection, string? selection, string[]? selectionArgs, string? sortOrder)
-            => new Cursor(File.Exists(Path.Combine(DeviceFolder.Root, selectionArgs![1], selectionArgs[0])) ? 1 : 0);
+            => new Cursor(selectionArgs![1].EndsWith('/') && File.Exists(Path.Combine(DeviceFolder.Root, selectionArgs[1], selectionArgs[0])) ? 1 : 0);
 
         public Net.Uri? Insert(Net.Uri url, ContentValues? values)
         {
