@@ -183,7 +183,7 @@ public class PlatformService : IPlatform
     public Task<string?> PickDownloadFolderAsync()
     {
         var tcs = new TaskCompletionSource<string?>();
-        // MainActivity completes this source when request code 4242 returns; a second pick
+        // MainActivity completes this source when its FolderPickCode request returns; a second pick
         // replaces the earlier source.
         MainActivity.FolderPickTcs = tcs;
 
@@ -197,7 +197,7 @@ public class PlatformService : IPlatform
             global::Android.Content.ActivityFlags.GrantReadUriPermission |
             global::Android.Content.ActivityFlags.GrantWriteUriPermission |
             global::Android.Content.ActivityFlags.GrantPersistableUriPermission);
-        activity.StartActivityForResult(intent, 4242);
+        activity.StartActivityForResult(intent, MainActivity.FolderPickCode);
         return tcs.Task;
     }
 
