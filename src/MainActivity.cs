@@ -53,7 +53,7 @@ public class MainActivity : MauiAppCompatActivity
         base.OnResume();
         AppVisible = true;
         // If an update was downloaded earlier (e.g. while the app was in the background), offer it now.
-        TelegramDownloader.Android.PlatformService.OpenStagedUpdateIfAny();
+        PlatformService.OpenStagedUpdateIfAny();
     }
 
     protected override void OnPause()
@@ -67,7 +67,7 @@ public class MainActivity : MauiAppCompatActivity
         if (requestCode == FolderPickCode)
         {
             var uri = data?.Data;
-            if ((int)resultCode == (int)global::Android.App.Result.Ok && uri != null)
+            if (resultCode == global::Android.App.Result.Ok && uri != null)
             {
                 // A persistable grant keeps access to the folder after restart; failure is ignored
                 // and the URI is still returned.

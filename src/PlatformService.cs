@@ -20,7 +20,7 @@ public class PlatformService : IPlatform
             if (certs == null || certs.Count == 0) return false;
             // Only the first signer is compared; the hex is lowercased to match the constant with
             // an ordinal comparison.
-            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(certs[0].ToByteArray())).ToLowerInvariant();
+            var hash = Convert.ToHexString(SHA256.HashData(certs[0].ToByteArray())).ToLowerInvariant();
             return hash.Equals(ExpectedCertSha256, StringComparison.Ordinal);
         }
         catch { return false; }
@@ -30,9 +30,8 @@ public class PlatformService : IPlatform
     {
         get
         {
-            var dir = global::Android.App.Application.Context.FilesDir?.AbsolutePath
-                      ?? throw new InvalidOperationException("no files dir");
-            return dir;
+            return global::Android.App.Application.Context.FilesDir?.AbsolutePath
+                   ?? throw new InvalidOperationException("no files dir");
         }
     }
 
@@ -49,7 +48,7 @@ public class PlatformService : IPlatform
         // The "TDL|" prefix and the separators keep the fields apart, so different ID and build
         // pairs cannot join into the same input string.
         var input = "TDL|" + androidId + "|" + fp;
-        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input));
+        var hash = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input));
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
@@ -164,7 +163,7 @@ public class PlatformService : IPlatform
             // A finishing activity cannot start the installer reliably, so the application context
             // is used instead.
             var useForeground = fg is not null && !fg.IsFinishing;
-            var ctx = useForeground ? (global::Android.Content.Context)fg! : appCtx;
+            var ctx = useForeground ? fg! : appCtx;
 
             // The authority must match the FileProvider declared in the manifest, which is the
             // package name plus ".fileprovider".
