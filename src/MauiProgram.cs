@@ -19,7 +19,7 @@ public static class MauiProgram
         builder.UseMauiApp<App>();
 
         // Item updates from background threads → UI thread.
-        Core.Models.VideoItem.MarshalToUi = action => MainThread.BeginInvokeOnMainThread(action);
+        VideoItem.MarshalToUi = action => MainThread.BeginInvokeOnMainThread(action);
 
         var platform = new PlatformService();
         // Update download progress goes to the foreground notification only while the service is
@@ -56,7 +56,7 @@ public static class MauiProgram
         builder.Services.AddTransient<SettingsPage>();
 
         // Modern rounded dark fields.
-        Microsoft.Maui.Handlers.EntryHandler.Mapper.AppendToMapping("ModernField", (handler, view) =>
+        EntryHandler.Mapper.AppendToMapping("ModernField", (handler, view) =>
         {
             var bg = new GradientDrawable();
             bg.SetCornerRadius(12f);
@@ -66,7 +66,7 @@ public static class MauiProgram
             handler.PlatformView.SetPadding(16, 0, 16, 0);
         });
         // Pickers get the same background as entries but keep their default padding.
-        Microsoft.Maui.Handlers.PickerHandler.Mapper.AppendToMapping("ModernField", (handler, view) =>
+        PickerHandler.Mapper.AppendToMapping("ModernField", (handler, view) =>
         {
             var bg = new GradientDrawable();
             bg.SetCornerRadius(12f);
