@@ -29,8 +29,7 @@ public class DownloadService : global::Android.App.Service
             // is ignored and downloads continue without it.
             var pm = (PowerManager)GetSystemService(Context.PowerService)!;
             _wakeLock = pm.NewWakeLock(WakeLockFlags.Partial, "TDL:download");
-            // The timeout of 6 hours (6 × 60 × 60 × 1000 = 21,600,000 ms) releases the lock even
-            // if the service is never destroyed.
+            // The 6-hour timeout releases the lock even if the service is never destroyed.
             _wakeLock?.Acquire(6 * 60 * 60 * 1000L);
         }
         catch { }
@@ -113,7 +112,7 @@ public class DownloadService : global::Android.App.Service
         // chunk may not show.
         if (now - _lastNotify < TimeSpan.FromMilliseconds(500).Ticks) return;
         _lastNotify = now;
-        // A zero or unknown total shows 0%; e.g. 3,000 of 12,000 bytes gives 25%.
+        // A zero or unknown total shows 0%.
         int pct = total > 0 ? (int)(received * 100 / total) : 0;
         var nm = (NotificationManager)GetSystemService(Context.NotificationService)!;
         nm.Notify(NotificationId, MakeNotification("Downloading " + fileName + "…", pct));

@@ -234,8 +234,7 @@ public class PlatformService : IPlatform
             var ct = new byte[data.Length];
             using var gcm = new AesGcm(key, 16);
             gcm.Encrypt(nonce, data, ct, tag);
-            // Output layout is nonce, then tag, then ciphertext; for 10 input bytes it is 12 + 16
-            // + 10 = 38 bytes, and Unprotect slices it in the same order.
+            // Output layout is nonce, then tag, then ciphertext; Unprotect slices it in the same order.
             var output = new byte[nonce.Length + tag.Length + ct.Length];
             Array.Copy(nonce, 0, output, 0, nonce.Length);
             Array.Copy(tag, 0, output, nonce.Length, tag.Length);
@@ -344,8 +343,7 @@ public class PlatformService : IPlatform
         // These characters are replaced as well, because the platform list of invalid characters
         // can leave some of them out.
         foreach (var c in @":/\*?""<>|") s = s.Replace(c, '_');
-        // If cleaning leaves only whitespace, "Channel" is used, so a folder name is never empty;
-        // e.g. "a:b" becomes "a_b".
+        // If cleaning leaves only whitespace, "Channel" is used, so a folder name is never empty.
         return string.IsNullOrWhiteSpace(s) ? "Channel" : s.Trim();
     }
 
