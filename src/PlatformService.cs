@@ -20,7 +20,7 @@ public class PlatformService : IPlatform
             if (certs == null || certs.Count == 0) return false;
             // Only the first signer is compared; the hex is lowercased to match the constant with
             // an ordinal comparison.
-            var hash = Convert.ToHexString(SHA256.HashData(certs[0].ToByteArray())).ToLowerInvariant();
+            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(certs[0].ToByteArray())).ToLowerInvariant();
             return hash.Equals(ExpectedCertSha256, StringComparison.Ordinal);
         }
         catch { return false; }
@@ -48,7 +48,7 @@ public class PlatformService : IPlatform
         // The "TDL|" prefix and the separators keep the fields apart, so different ID and build
         // pairs cannot join into the same input string.
         var input = "TDL|" + androidId + "|" + fp;
-        var hash = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input));
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input));
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
